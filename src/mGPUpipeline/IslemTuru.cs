@@ -1,0 +1,10 @@
+namespace mGPUpipeline
+{
+    enum IslemTuru
+    {
+        MatrisCarpimi,
+        ResimIsleme,
+        ParcacikFizigi,
+        IslemYok
+    }
+}
