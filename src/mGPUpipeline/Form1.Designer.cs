@@ -64,6 +64,7 @@ namespace mGPUpipeline
             this.Controls.Add(this.button1);
             this.Name = "Form1";
             this.Text = "Multi GPU Pipeline v0.01";
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Form1_FormClosing);
             this.ResumeLayout(false);
 
         }
