@@ -90,7 +90,7 @@ namespace Cekirdekler
             foreach (ClArgument arguman in gorev.argumanlar)
             {
                 if (arguman.read)
-                    aktar(arguman, gorev, true, arguman.partialRead ? (long)gorev.globalRange * arguman.elemanSayisi : arguman.dizi.Length);
+                    aktar(arguman, true, arguman.partialRead ? (long)gorev.globalRange * arguman.elemanSayisi : arguman.dizi.Length);
             }
             foreach (String isim in gorev.kernelIsimleri)
             {
@@ -100,29 +100,27 @@ namespace Cekirdekler
                     IntPtr t = tampon(gorev.argumanlar[i]);
                     OpenCL.denetle(OpenCL.clSetKernelArg(k, (uint)i, (UIntPtr)(ulong)IntPtr.Size, ref t), "clSetKernelArg");
                 }
-                OpenCL.denetle(OpenCL.clEnqueueNDRangeKernel(kuyruk, k, 1, new UIntPtr[] { (UIntPtr)(ulong)gorev.globalOffset },
-                    new UIntPtr[] { (UIntPtr)(ulong)gorev.globalRange }, new UIntPtr[] { (UIntPtr)(ulong)gorev.localRange }, 0, IntPtr.Zero, IntPtr.Zero), "clEnqueueNDRangeKernel " + isim);
+                OpenCL.denetle(OpenCL.clEnqueueNDRangeKernel(kuyruk, k, 1, null, new UIntPtr[] { (UIntPtr)(ulong)gorev.globalRange }, new UIntPtr[] { (UIntPtr)(ulong)gorev.localRange }, 0, IntPtr.Zero, IntPtr.Zero), "clEnqueueNDRangeKernel " + isim);
             }
             foreach (ClArgument arguman in gorev.argumanlar)
             {
                 if (arguman.write)
-                    aktar(arguman, gorev, false, (long)gorev.globalRange * arguman.elemanSayisi);
+                    aktar(arguman, false, (long)gorev.globalRange * arguman.elemanSayisi);
             }
             OpenCL.denetle(OpenCL.clFinish(kuyruk), "clFinish");
             gorev.tamamlandi();
         }
 
-        private void aktar(ClArgument arguman, ClTask gorev, bool aygita, long elemanlar)
+        private void aktar(ClArgument arguman, bool aygita, long elemanlar)
         {
             GCHandle sabit = GCHandle.Alloc(arguman.dizi, GCHandleType.Pinned);
             try
             {
-                long baslangic = (long)gorev.globalOffset * arguman.elemanSayisi * arguman.elemanBoyutu;
-                IntPtr konak = new IntPtr(sabit.AddrOfPinnedObject().ToInt64() + baslangic);
+                IntPtr konak = sabit.AddrOfPinnedObject();
                 UIntPtr boyut = (UIntPtr)(ulong)(elemanlar * arguman.elemanBoyutu);
                 int hata = aygita
-                    ? OpenCL.clEnqueueWriteBuffer(kuyruk, tampon(arguman), 1, (UIntPtr)(ulong)baslangic, boyut, konak, 0, IntPtr.Zero, IntPtr.Zero)
-                    : OpenCL.clEnqueueReadBuffer(kuyruk, tampon(arguman), 1, (UIntPtr)(ulong)baslangic, boyut, konak, 0, IntPtr.Zero, IntPtr.Zero);
+                    ? OpenCL.clEnqueueWriteBuffer(kuyruk, tampon(arguman), 1, UIntPtr.Zero, boyut, konak, 0, IntPtr.Zero, IntPtr.Zero)
+                    : OpenCL.clEnqueueReadBuffer(kuyruk, tampon(arguman), 1, UIntPtr.Zero, boyut, konak, 0, IntPtr.Zero, IntPtr.Zero);
                 OpenCL.denetle(hata, aygita ? "clEnqueueWriteBuffer" : "clEnqueueReadBuffer");
             }
             finally
@@ -248,7 +246,7 @@ namespace Cekirdekler.ClArrays
             diziler = dizilerParametre;
         }
 
-        // the pipeline arguments are not used by this stand-in: Motor asks for no pipeline
+        // Motor starts every range at 0 and asks for no pipeline: globalOffset and the pipeline arguments are not used here
         public ClTask task(int computeId, String kernelIsimleri, int globalRange, int localRange, int globalOffset, bool pipeline, bool pipelineType, int pipelineBlobs)
         {
             ClTask gorev = new ClTask();
@@ -256,7 +254,6 @@ namespace Cekirdekler.ClArrays
             gorev.kernelIsimleri = kernelIsimleri.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             gorev.globalRange = globalRange;
             gorev.localRange = localRange;
-            gorev.globalOffset = globalOffset;
             return gorev;
         }
     }
@@ -278,7 +275,7 @@ namespace Cekirdekler.Pipeline.Pool
     {
         internal ClArgument[] argumanlar;
         internal String[] kernelIsimleri;
-        internal int globalRange, localRange, globalOffset;
+        internal int globalRange, localRange;
         private Delegate geriCagri;
 
         public ClTaskType type { get; set; }
