@@ -59,8 +59,8 @@ namespace mGPUpipeline
                         {
 
                             barrier(CLK_LOCAL_MEM_FENCE);
-                            a[lx][ly]=m1m2m3[ind+n*n+k*16];
-                            b[lx][ly]=m1m2m3[ind+n*n*2+k*16];
+                            a[lx][ly]=m1m2m3[n*n*2+(gx-lx+ly)*n+k*16+lx];
+                            b[lx][ly]=m1m2m3[n*n+gy*n+k*16+lx];
                             
                             barrier(CLK_LOCAL_MEM_FENCE);
                             c+=a[0][lx]*b[0][ly];

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using Cekirdekler.ClArrays;
 using Xunit;
 
 namespace mGPUpipeline.Tests
@@ -45,6 +47,37 @@ namespace mGPUpipeline.Tests
             foreach (String satir in satirlar)
                 Assert.Contains(satir, form.durum);
             Assert.Matches(@"Ortalama Performans:\s+\d{5}\.\d Gflop/s\s+\d{5}\.\d MB/s", form.durum);
+        }
+
+        // a matrix load writes A*B over B: with A = I the load's first third comes back unchanged
+        [Fact]
+        public void hesapla_matrisCarpiminiDogruHesaplar()
+        {
+            Yuk.r = new Random(795); // 768x768
+            Motor motor = new Motor(new Dictionary<String, int>(), new Form1());
+            Istemci izmirEkonomi = Istemci.IzmirEkonomiUniversitesi();
+            izmirEkonomi.yukOlasiliklari = new float[] { 1f };
+            ClArray<float>[] gpuData = (ClArray<float>[])typeof(Motor).GetProperty("gpuData", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(motor);
+            try
+            {
+                motor.yukle(izmirEkonomi, 1000.0);
+                int n = izmirEkonomi.yukler[0].islemBoyutu;
+                ClArray<float> m1m2m3 = gpuData[1];
+                for (int i = 0; i < n; i++)
+                    for (int j = 0; j < n; j++)
+                    {
+                        m1m2m3[j + n * i] = (i + 2 * j) % 5;
+                        m1m2m3[n * n + j + n * i] = (i == j) ? 1f : 0f;
+                    }
+                motor.hesapla();
+                for (int i = 0; i < n; i++)
+                    for (int j = 0; j < n; j++)
+                        Assert.Equal((i + 2 * j) % 5, m1m2m3[j + n * i]);
+            }
+            finally
+            {
+                motor.temizle();
+            }
         }
     }
 }
