@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
-using System.Linq.Expressions;
 using System.Windows.Forms;
 
 namespace mGPUpipeline
@@ -18,17 +17,17 @@ namespace mGPUpipeline
         private void cpuHazirla() // islemci cekirdeklerini kisitla
         {
 
-            long processorAffinity=Environment.ProcessorCount; // islemci cekirdegi sayisi
+            long cekirdekSayisi=Environment.ProcessorCount; // islemci cekirdegi sayisi
 
-            long processorValue = 0;
-            long act = 1;
-            for (long k = 0; k < processorAffinity; k++)
+            long cekirdekMaskesi = 0;
+            long bit = 1;
+            for (long k = 0; k < cekirdekSayisi; k++)
             {
-                processorValue += act;
-                act *= 2;
+                cekirdekMaskesi += bit;
+                bit *= 2;
             }
 
-            System.Diagnostics.Process.GetCurrentProcess().ProcessorAffinity = (System.IntPtr)(processorValue); // izin verilen cekirdekler
+            System.Diagnostics.Process.GetCurrentProcess().ProcessorAffinity = (IntPtr)cekirdekMaskesi; // izin verilen cekirdekler
         }
 
 
