@@ -244,7 +244,6 @@ namespace mGPUpipeline
                 if(yuk.islemTuru==IslemTuru.ParcacikFizigi)
                 {
                     int indis = indisHazirFizikDizisi();
-                    int indisTmp = indis;
 
                     gpuParametre[indis][0] = yuk.islemBoyutu;
                     
@@ -265,10 +264,10 @@ namespace mGPUpipeline
                     {
                         lock (kilit)
                         {
-                           if (this.tamamlananIsler.ContainsKey(this.istemciAdi[indisTmp]))
-                                this.tamamlananIsler[this.istemciAdi[indisTmp]]++;
+                           if (this.tamamlananIsler.ContainsKey(this.istemciAdi[indis]))
+                                this.tamamlananIsler[this.istemciAdi[indis]]++;
                            else
-                               this.tamamlananIsler.Add(this.istemciAdi[indisTmp], 1);
+                               this.tamamlananIsler.Add(this.istemciAdi[indis], 1);
 
                             String[] isimler = this.tamamlananIsler.Keys.ToArray();
                             double ortalamaGflop = 0.0, ortalamaGBps = 0.0;
@@ -295,7 +294,6 @@ namespace mGPUpipeline
                 {
                     int indis = indisHazirFizikDizisi();
 
-                    int indisTmp = indis;
                     gpuParametre[indis][0] = yuk.islemBoyutu;
                     this.istemciAdi[indis] = istemci.adi + ":  matris çarpımı (işlem boyutu=768x768 - 1792x1792)";
                     gpuData[indis].numberOfElementsPerWorkItem = 3;
@@ -325,10 +323,10 @@ namespace mGPUpipeline
                     {
                         lock (kilit)
                         {
-                            if (this.tamamlananIsler.ContainsKey(this.istemciAdi[indisTmp]))
-                                this.tamamlananIsler[this.istemciAdi[indisTmp]]++;
+                            if (this.tamamlananIsler.ContainsKey(this.istemciAdi[indis]))
+                                this.tamamlananIsler[this.istemciAdi[indis]]++;
                             else
-                                this.tamamlananIsler.Add(this.istemciAdi[indisTmp], 1);
+                                this.tamamlananIsler.Add(this.istemciAdi[indis], 1);
 
                             String[] isimler = this.tamamlananIsler.Keys.ToArray();
                             double ortalamaGflop = 0.0, ortalamaGBps = 0.0;
@@ -354,7 +352,6 @@ namespace mGPUpipeline
                 {
                     int indis = indisHazirFizikDizisi();
 
-                    int indisTmp = indis;
                     gpuParametre[indis][0] = yuk.islemBoyutu;
                     this.istemciAdi[indis] = istemci.adi + ":  resim işleme (işlem boyutu=256x256 - 1792x1792)";
 
@@ -374,10 +371,10 @@ namespace mGPUpipeline
                     {
                         lock (kilit)
                         {
-                            if (this.tamamlananIsler.ContainsKey(this.istemciAdi[indisTmp]))
-                                this.tamamlananIsler[this.istemciAdi[indisTmp]]++;
+                            if (this.tamamlananIsler.ContainsKey(this.istemciAdi[indis]))
+                                this.tamamlananIsler[this.istemciAdi[indis]]++;
                             else
-                                this.tamamlananIsler.Add(this.istemciAdi[indisTmp], 1);
+                                this.tamamlananIsler.Add(this.istemciAdi[indis], 1);
 
                             String[] isimler = this.tamamlananIsler.Keys.ToArray();
                             double ortalamaGflop = 0.0, ortalamaGBps = 0.0;
