@@ -176,7 +176,7 @@ namespace mGPUpipeline
 
         private Dictionary<String, int> tamamlananIsler { get; set; }
 
-        double gflops, gbps;
+        double toplamFlop, toplamBayt;
         int toplamMs;
         bool hesaplandi;
 
@@ -271,10 +271,10 @@ namespace mGPUpipeline
 
                             String[] isimler = this.tamamlananIsler.Keys.ToArray();
                             double ortalamaGflop = 0.0, ortalamaGBps = 0.0;
-                            this.gbps += (yuk.islemBoyutu) * 6.0 * 4.0 * 2.0; // (x,y,z,vx,vy,vz) hesap + hareket
-                            this.gflops += (double)yuk.islemBoyutu * yuk.islemBoyutu * 16.0;  // n^2 , 16 flop (yapay tahmin)
-                            ortalamaGflop = this.gflops;
-                            ortalamaGBps = this.gbps;
+                            this.toplamBayt += (yuk.islemBoyutu) * 6.0 * 4.0 * 2.0; // (x,y,z,vx,vy,vz) hesap + hareket
+                            this.toplamFlop += (double)yuk.islemBoyutu * yuk.islemBoyutu * 16.0;  // n^2 , 16 flop (yapay tahmin)
+                            ortalamaGflop = this.toplamFlop;
+                            ortalamaGBps = this.toplamBayt;
                             var sb = new StringBuilder();
                             for (int k = 0; k < isimler.Length; k++)
                                 sb.AppendLine(isimler[k] + " x" + this.tamamlananIsler[isimler[k]]);
@@ -330,10 +330,10 @@ namespace mGPUpipeline
 
                             String[] isimler = this.tamamlananIsler.Keys.ToArray();
                             double ortalamaGflop = 0.0, ortalamaGBps = 0.0;
-                            this.gbps += (double)yuk.islemBoyutu * yuk.islemBoyutu * 4 * 4; // (a,b,c) hesap
-                            this.gflops += (double)yuk.islemBoyutu * yuk.islemBoyutu * yuk.islemBoyutu * 2; // n^3, eleman basina 2 flop
-                            ortalamaGflop = this.gflops;
-                            ortalamaGBps = this.gbps;
+                            this.toplamBayt += (double)yuk.islemBoyutu * yuk.islemBoyutu * 4 * 4; // (a,b,c) hesap
+                            this.toplamFlop += (double)yuk.islemBoyutu * yuk.islemBoyutu * yuk.islemBoyutu * 2; // n^3, eleman basina 2 flop
+                            ortalamaGflop = this.toplamFlop;
+                            ortalamaGBps = this.toplamBayt;
                             var sb = new StringBuilder();
                             for (int k = 0; k < isimler.Length; k++)
                                 sb.AppendLine(isimler[k] + " x" + this.tamamlananIsler[isimler[k]]);
@@ -378,10 +378,10 @@ namespace mGPUpipeline
 
                             String[] isimler = this.tamamlananIsler.Keys.ToArray();
                             double ortalamaGflop = 0.0, ortalamaGBps = 0.0;
-                            this.gbps += (double)yuk.islemBoyutu * yuk.islemBoyutu * 6 * 4; // harmanla + cevir + filtrele
-                            this.gflops += (double)yuk.islemBoyutu * yuk.islemBoyutu * 800; // n^2, 800 flop (yapay tahmin)
-                            ortalamaGflop = this.gflops;
-                            ortalamaGBps = this.gbps;
+                            this.toplamBayt += (double)yuk.islemBoyutu * yuk.islemBoyutu * 6 * 4; // harmanla + cevir + filtrele
+                            this.toplamFlop += (double)yuk.islemBoyutu * yuk.islemBoyutu * 800; // n^2, 800 flop (yapay tahmin)
+                            ortalamaGflop = this.toplamFlop;
+                            ortalamaGBps = this.toplamBayt;
                             var sb = new StringBuilder();
                             for (int k = 0; k < isimler.Length; k++)
                                 sb.AppendLine(isimler[k] + " x" + this.tamamlananIsler[isimler[k]]);
