@@ -270,15 +270,12 @@ namespace mGPUpipeline
                                this.tamamlananIsler.Add(this.istemciAdi[indis], 1);
 
                             String[] isimler = this.tamamlananIsler.Keys.ToArray();
-                            double ortalamaGflop = 0.0, ortalamaGBps = 0.0;
                             this.toplamBayt += (yuk.islemBoyutu) * 6.0 * 4.0 * 2.0; // (x,y,z,vx,vy,vz) hesap + hareket
                             this.toplamFlop += (double)yuk.islemBoyutu * yuk.islemBoyutu * 16.0;  // n^2 , 16 flop (yapay tahmin)
-                            ortalamaGflop = this.toplamFlop;
-                            ortalamaGBps = this.toplamBayt;
                             var sb = new StringBuilder();
                             for (int k = 0; k < isimler.Length; k++)
                                 sb.AppendLine(isimler[k] + " x" + this.tamamlananIsler[isimler[k]]);
-                            (this.form as Form1).durum = sb.ToString() + Environment.NewLine + "Ortalama Performans:" + Environment.NewLine + string.Format("{0:00000.0}", ortalamaGflop / 1000000000.0 / ((zaman) / 1000.0)) + " Gflop/s" + Environment.NewLine + string.Format("{0:00000.0}", ortalamaGBps / 1048576.0 / ((zaman) / 1000.0)) + " MB/s";
+                            (this.form as Form1).durum = sb.ToString() + Environment.NewLine + "Ortalama Performans:" + Environment.NewLine + string.Format("{0:00000.0}", this.toplamFlop / 1000000000.0 / ((zaman) / 1000.0)) + " Gflop/s" + Environment.NewLine + string.Format("{0:00000.0}", this.toplamBayt / 1048576.0 / ((zaman) / 1000.0)) + " MB/s";
 
                             this.form.Invalidate();
                         }
@@ -329,15 +326,12 @@ namespace mGPUpipeline
                                 this.tamamlananIsler.Add(this.istemciAdi[indis], 1);
 
                             String[] isimler = this.tamamlananIsler.Keys.ToArray();
-                            double ortalamaGflop = 0.0, ortalamaGBps = 0.0;
                             this.toplamBayt += (double)yuk.islemBoyutu * yuk.islemBoyutu * 4 * 4; // (a,b,c) hesap
                             this.toplamFlop += (double)yuk.islemBoyutu * yuk.islemBoyutu * yuk.islemBoyutu * 2; // n^3, eleman basina 2 flop
-                            ortalamaGflop = this.toplamFlop;
-                            ortalamaGBps = this.toplamBayt;
                             var sb = new StringBuilder();
                             for (int k = 0; k < isimler.Length; k++)
                                 sb.AppendLine(isimler[k] + " x" + this.tamamlananIsler[isimler[k]]);
-                            (this.form as Form1).durum = sb.ToString() + Environment.NewLine + "Ortalama Performans:" + Environment.NewLine + string.Format("{0:00000.0}", ortalamaGflop / 1000000000.0 / ((zaman) / 1000.0)) + " Gflop/s" + Environment.NewLine + string.Format("{0:00000.0}", ortalamaGBps / 1048576.0 / ((zaman) / 1000.0)) + " MB/s";
+                            (this.form as Form1).durum = sb.ToString() + Environment.NewLine + "Ortalama Performans:" + Environment.NewLine + string.Format("{0:00000.0}", this.toplamFlop / 1000000000.0 / ((zaman) / 1000.0)) + " Gflop/s" + Environment.NewLine + string.Format("{0:00000.0}", this.toplamBayt / 1048576.0 / ((zaman) / 1000.0)) + " MB/s";
 
                             this.form.Invalidate();
                         }
@@ -377,15 +371,12 @@ namespace mGPUpipeline
                                 this.tamamlananIsler.Add(this.istemciAdi[indis], 1);
 
                             String[] isimler = this.tamamlananIsler.Keys.ToArray();
-                            double ortalamaGflop = 0.0, ortalamaGBps = 0.0;
                             this.toplamBayt += (double)yuk.islemBoyutu * yuk.islemBoyutu * 6 * 4; // harmanla + cevir + filtrele
                             this.toplamFlop += (double)yuk.islemBoyutu * yuk.islemBoyutu * 800; // n^2, 800 flop (yapay tahmin)
-                            ortalamaGflop = this.toplamFlop;
-                            ortalamaGBps = this.toplamBayt;
                             var sb = new StringBuilder();
                             for (int k = 0; k < isimler.Length; k++)
                                 sb.AppendLine(isimler[k] + " x" + this.tamamlananIsler[isimler[k]]);
-                            (this.form as Form1).durum = sb.ToString() + Environment.NewLine + "Ortalama Performans:" + Environment.NewLine + string.Format("{0:00000.0}",ortalamaGflop / 1000000000.0 / ((zaman)/1000.0)) + " Gflop/s" + Environment.NewLine + string.Format("{0:00000.0}", ortalamaGBps / 1048576.0 / ((zaman) / 1000.0)) + " MB/s";
+                            (this.form as Form1).durum = sb.ToString() + Environment.NewLine + "Ortalama Performans:" + Environment.NewLine + string.Format("{0:00000.0}",this.toplamFlop / 1000000000.0 / ((zaman)/1000.0)) + " Gflop/s" + Environment.NewLine + string.Format("{0:00000.0}", this.toplamBayt / 1048576.0 / ((zaman) / 1000.0)) + " MB/s";
 
                             this.form.Invalidate();
                         }
