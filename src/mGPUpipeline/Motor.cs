@@ -225,7 +225,7 @@ namespace mGPUpipeline
 
         private int indisSayac { get; set; }
 
-        private int indisHazirFizikDizisi()
+        private int siradakiDiziIndisi()
         {
             indisSayac++;
             return indisSayac % 24;
@@ -243,7 +243,7 @@ namespace mGPUpipeline
                 
                 if(yuk.islemTuru==IslemTuru.ParcacikFizigi)
                 {
-                    int indis = indisHazirFizikDizisi();
+                    int indis = siradakiDiziIndisi();
 
                     gpuParametre[indis][0] = yuk.islemBoyutu;
                     
@@ -289,7 +289,7 @@ namespace mGPUpipeline
 
                 if (yuk.islemTuru == IslemTuru.MatrisCarpimi)
                 {
-                    int indis = indisHazirFizikDizisi();
+                    int indis = siradakiDiziIndisi();
 
                     gpuParametre[indis][0] = yuk.islemBoyutu;
                     this.istemciAdi[indis] = istemci.adi + ":  matris çarpımı (işlem boyutu=768x768 - 1792x1792)";
@@ -344,7 +344,7 @@ namespace mGPUpipeline
                 }
                 if (yuk.islemTuru == IslemTuru.ResimIsleme)
                 {
-                    int indis = indisHazirFizikDizisi();
+                    int indis = siradakiDiziIndisi();
 
                     gpuParametre[indis][0] = yuk.islemBoyutu;
                     this.istemciAdi[indis] = istemci.adi + ":  resim işleme (işlem boyutu=256x256 - 1792x1792)";
