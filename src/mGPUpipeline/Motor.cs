@@ -182,9 +182,9 @@ namespace mGPUpipeline
 
         private Form form { get; set; }
 
-        public Motor(Dictionary<String, int> tamamlananIslerParametre,Form formP)
+        public Motor(Dictionary<String, int> tamamlananIslerParametre,Form formParametre)
         {
-            form = formP;
+            form = formParametre;
             tamamlananIsler = tamamlananIslerParametre;
             siradakiYukler = new Queue<Yuk>();
 
